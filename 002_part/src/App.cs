@@ -1,8 +1,12 @@
 using System;
+using System.ComponentModel;
+using System.Configuration;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -415,73 +419,174 @@ internal sealed class VellezaUpdateController : IDisposable
     }
 }
 
-internal class VellezaWindow : Form
+/// <summary>
+/// The program's start, and one run of the workbench for a signed-in session: each line the
+/// workbench writes goes to the account panel or is a command, and whatever the controllers
+/// publish goes back to it as one JSON line.
+/// </summary>
+internal sealed class App : ApplicationContext
 {
-    internal bool CanCloseWindow = true;
+    private readonly Process workbench;
+    private readonly StreamWriter input;
+    private readonly VellezaAccountPanelController panel;
+    private readonly VellezaUpdateController updates;
+    private readonly System.Windows.Forms.Timer poll = new System.Windows.Forms.Timer { Interval = 60000 };
+    private Action install;
+    private bool signingOut;
+    private bool ended;
 
-    internal VellezaWindow()
+    [STAThread]
+    private static void Main()
     {
-        BackColor = VellezaDesktopTheme.Background;
-        ForeColor = VellezaDesktopTheme.Text;
-        Font = VellezaDesktopTheme.Font(10F, FontStyle.Regular);
-        FormBorderStyle = FormBorderStyle.None;
-        StartPosition = FormStartPosition.CenterScreen;
-        AutoScaleMode = AutoScaleMode.Dpi;
-        DoubleBuffered = true;
-        Padding = new Padding(1);
-        Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
-        EnableDrag(this);
-    }
-
-    [DllImport("user32.dll")] private static extern bool ReleaseCapture();
-    [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam);
-
-    protected void EnableDrag(Control control)
-    {
-        control.MouseDown += delegate(object sender, MouseEventArgs args)
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        var settings = ConfigurationManager.AppSettings;
+        string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalvoDor");
+        VellezaAccountClient client;
+        try { client = new VellezaAccountClient(settings["AccountServer"]); }
+        catch (VellezaAccountException error) { MessageBox.Show(error.Message, "灵壳"); return; }
+        var store = new VellezaTokenStore(root, client.Server);
+        VellezaAccountSession signOut = null;
+        while (true)
         {
-            if (args.Button != MouseButtons.Left) return;
-            // Left-button drag: release mouse capture and send 0xA1 with wParam 2 so the
-            // borderless window moves as if its title bar were dragged.
-            ReleaseCapture(); SendMessage(Handle, 0xA1, new IntPtr(2), IntPtr.Zero);
+            VellezaAccountSession session;
+            using (var form = new VellezaAccountForm(client, store, signOut))
+            {
+                if (form.ShowDialog() != DialogResult.OK) return;
+                session = form.Session;
+            }
+            App app;
+            try
+            {
+                string patch = VellezaCloudLaunch.WritePatch(VellezaCloudLaunch.AccountHome(root, client.Server, session.Id), session.Connection);
+                app = new App(client, root, session, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings["Workbench"]), patch);
+            }
+            catch (VellezaAccountException error) { MessageBox.Show(error.Message, "灵壳"); return; }
+            catch (IOException) { MessageBox.Show("无法写入启动配置，请检查本机文件权限后重试。", "灵壳"); return; }
+            catch (Win32Exception) { MessageBox.Show("无法启动工作台，请重新安装灵壳。", "灵壳"); return; }
+            using (app)
+            {
+                Application.Run(app);
+                // The install continuation runs after the message loop has ended and before the
+                // controllers are disposed, since a stopped update controller refuses to launch.
+                if (app.install != null)
+                {
+                    try { app.install(); }
+                    catch (InvalidDataException error) { MessageBox.Show(error.Message, "灵壳更新"); }
+                    return;
+                }
+                if (!app.signingOut) return;
+            }
+            signOut = session;
+        }
+    }
+
+    internal App(VellezaAccountClient client, string root, VellezaAccountSession session, string program, string patch)
+    {
+        var start = new ProcessStartInfo(program, "\"" + patch + "\"")
+        {
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            StandardOutputEncoding = new UTF8Encoding(false)
         };
+        // The patch's apiKey and tokenEnv name this variable, so the token never appears in a file.
+        start.EnvironmentVariables["VELLEZA_ACCOUNT_TOKEN"] = session.Token;
+        workbench = Process.Start(start);
+        input = new StreamWriter(workbench.StandardInput.BaseStream, new UTF8Encoding(false)) { AutoFlush = true };
+        var context = new WindowsFormsSynchronizationContext();
+        Action<Action> dispatch = action => context.Post(state => action(), null);
+        panel = AccountPanel(client, session, dispatch, Send);
+        updates = Updates(client, root, dispatch, async status =>
+        {
+            Send(status);
+            // Ready is published from inside the check that found it, and PrepareInstall refuses
+            // while that check is still running, so the prompt waits for it to end.
+            if (!status.notifyReady) return;
+            while (updates.IsBusy) await Task.Delay(100);
+            Install();
+        });
+        workbench.OutputDataReceived += (sender, args) => dispatch(() => Receive(args.Data));
+        workbench.BeginOutputReadLine();
+        poll.Tick += delegate { updates.Poll(); };
+        poll.Start();
+        updates.Activate();
     }
 
-    protected void AddWindowControls()
+    internal static VellezaAccountPanelController AccountPanel(VellezaAccountClient client, VellezaAccountSession session, Action<Action> dispatch, Action<object> publish)
     {
-        var min = new VellezaButton { Text = "−", AccessibleName = "最小化", TabStop = false, Radius = 8, Bounds = new Rectangle(ClientSize.Width - 90, 12, 32, 30), Anchor = AnchorStyles.Top | AnchorStyles.Right };
-        var close = new VellezaButton { Text = "×", AccessibleName = "关闭", TabStop = false, Radius = 8, Bounds = new Rectangle(ClientSize.Width - 50, 12, 32, 30), Anchor = AnchorStyles.Top | AnchorStyles.Right };
-        min.Click += delegate { WindowState = FormWindowState.Minimized; };
-        close.Click += delegate { if (CanCloseWindow) Close(); };
-        Controls.Add(min); Controls.Add(close);
-        min.BringToFront(); close.BringToFront();
+        return new VellezaAccountPanelController(session.Id, (action, code, cancellation) => action == "status"
+            ? client.AccountStatus(session, cancellation) : client.Redeem(session, code, cancellation), dispatch, publish);
     }
 
-    protected override void OnSizeChanged(EventArgs args)
+    internal static VellezaUpdateController Updates(VellezaAccountClient client, string root, Action<Action> dispatch, Action<VellezaUpdateStatus> publish)
     {
-        base.OnSizeChanged(args);
-        // Skip a zero-sized client area such as a minimized window; the region is rebuilt on the
-        // next real size.
-        if (ClientSize.Width < 1 || ClientSize.Height < 1) return;
-        using (var path = VellezaDesktopTheme.RoundedRectangle(new Rectangle(0, 0, Width, Height), 18))
-        { var old = Region; Region = new Region(path); if (old != null) old.Dispose(); }
+        return new VellezaUpdateController(typeof(App).Assembly.GetName().Version.ToString(), client.LatestRelease,
+            (release, cancellation, progress) => VellezaTrustedUpdate.Download(client.Server, Path.Combine(root, "updates"), release, cancellation, progress),
+            VellezaTrustedUpdate.Verify, dispatch, publish, () => DateTime.UtcNow);
     }
 
-    protected override void OnPaint(PaintEventArgs args)
+    private void Receive(string line)
     {
-        base.OnPaint(args);
-        args.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        // Shrink by one pixel so the right and bottom border edges fall inside the clipped region.
-        using (var path = VellezaDesktopTheme.RoundedRectangle(new Rectangle(0, 0, Width - 1, Height - 1), 18))
-        using (var border = new Pen(VellezaDesktopTheme.Border))
-            args.Graphics.DrawPath(border, path);
+        // Lines already queued when this run ended belong to a workbench that is gone.
+        if (ended) return;
+        if (line == null)
+        {
+            // The workbench closed its output: it has ended, and so does the program.
+            ended = true;
+            ExitThread();
+            return;
+        }
+        if (panel.Receive(line)) return;
+        switch (line)
+        {
+            case "update:check": updates.Check(); break;
+            case "update:install": Install(); break;
+            case "account:logout": signingOut = true; Close(); break;
+            case "account:reload": panel.InvalidateDocument(); break;
+        }
     }
 
-    protected override void OnFormClosing(FormClosingEventArgs args)
+    private void Send(object value)
     {
-        // While closing is disabled, only user-initiated closes are blocked; system shutdown and
-        // programmatic closes still proceed.
-        if (!CanCloseWindow && args.CloseReason == CloseReason.UserClosing) args.Cancel = true;
-        base.OnFormClosing(args);
+        // A workbench that has gone away, or was ended, can't be told anything; its end of output
+        // ends this run.
+        if (ended) return;
+        try { input.WriteLine(VellezaAccountClient.Json().Serialize(value)); }
+        catch (IOException) { }
+    }
+
+    private async void Install()
+    {
+        VellezaPreparedUpdate prepared = await updates.PrepareInstall();
+        if (prepared == null || ended) return;
+        var answer = MessageBox.Show($"灵壳 {prepared.Release.Version} 已下载并校验完成，是否立即重启并安装？", "灵壳更新", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+        updates.InstallAfterConfirmation(prepared, answer == DialogResult.Yes,
+            continuation => { install = continuation; Close(); },
+            file => Process.Start(new ProcessStartInfo(file) { UseShellExecute = true }));
+    }
+
+    private void Close()
+    {
+        ended = true;
+        poll.Stop();
+        // Closing its input asks the workbench to quit; one that is still running after that is
+        // ended.
+        try { input.Close(); }
+        catch (IOException) { }
+        if (!workbench.WaitForExit(5000)) workbench.Kill();
+        ExitThread();
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            poll.Dispose();
+            panel.Dispose();
+            updates.Dispose();
+            workbench.Dispose();
+        }
+        base.Dispose(disposing);
     }
 }

@@ -191,6 +191,17 @@ internal sealed class VellezaAccountClient
         catch (VellezaAccountException) { throw new VellezaAccountPanelException("invalid-response", true, 0); }
     }
 
+    internal VellezaVerifiedRelease LatestRelease(System.Threading.CancellationToken cancellation)
+    {
+        Dictionary<string, object> response = Request("/api/releases/latest", "GET", null, null, cancellation);
+        string sha256 = Text(response, "sha256"), archiveName = Text(response, "archiveName");
+        // The archive name becomes both a URL segment and a file name under the updates folder, so
+        // only a bare name passes, never a path or "..".
+        if (!System.Text.RegularExpressions.Regex.IsMatch(sha256, "^[0-9a-fA-F]{64}$") ||
+            !System.Text.RegularExpressions.Regex.IsMatch(archiveName, "^[A-Za-z0-9][A-Za-z0-9._-]*$")) { throw InvalidResponse(); }
+        return new VellezaVerifiedRelease { Version = Text(response, "version"), Sha256 = sha256, Bytes = Number(response, "bytes"), ArchiveName = archiveName };
+    }
+
     private Dictionary<string, object> AccountRequest(VellezaAccountSession session, string action, object body, System.Threading.CancellationToken cancellation)
     {
         try { ValidateSession(session); }

@@ -8,6 +8,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
+/// <summary>
+/// Asks the cloud-archive consent question; shaped as MessageBox.Show with owner, text, caption,
+/// buttons, icon and default button, so a test can answer in its place.
+/// </summary>
+internal delegate DialogResult VellezaArchiveConsentPrompt(IWin32Window owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton);
+
 internal sealed class VellezaAccountForm : VellezaWindow
 {
     private readonly VellezaAccountClient client;
