@@ -37,7 +37,6 @@ public sealed class AccountServer : IDisposable
     };
     private readonly object sync = new object();
     private readonly HttpListener listener = new HttpListener();
-    private readonly JavaScriptSerializer json = new JavaScriptSerializer();
     private readonly Dictionary<string, Account> accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>(StringComparer.Ordinal);
     private readonly Dictionary<string, Dictionary<string, object>> codes = new Dictionary<string, Dictionary<string, object>>(StringComparer.Ordinal);
@@ -141,6 +140,8 @@ public sealed class AccountServer : IDisposable
                 Send(response, 200, "application/octet-stream", File.ReadAllBytes(release));
                 return;
             }
+            // A serializer of its own for each request, as requests are answered on several threads.
+            var json = new JavaScriptSerializer();
             Dictionary<string, object> body;
             using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
             {
