@@ -38,7 +38,7 @@ public class AccountFormTests
             form => Submit(form, "li@example.cn", "password1"));
         Assert.Equal(DialogResult.OK, signedIn.DialogResult);
         Assert.Equal(1, asked);
-        Assert.Equal("http://127.0.0.1:" + new System.Uri(stand.Server.Address).Port + "/api/model-proxy/v1", signedIn.Session.Connection.ModelBaseUrl);
+        Assert.Equal(stand.Server.Address + "/api/model-proxy/v1", signedIn.Session.Connection.ModelBaseUrl);
         Assert.Equal(signedIn.Session.Token, stand.Store.Load().Token);
     }
 
