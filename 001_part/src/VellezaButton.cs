@@ -8,13 +8,15 @@ internal class VellezaButton : Button {
     private bool pressed;
     internal bool Primary { get; set; }
     internal int Radius { get; set; }
+    // The theme hands over a new Font that this button owns, so it is kept to be disposed with it.
+    private readonly Font font;
     internal VellezaButton() {
         // The button paints itself entirely; with these styles on, the system never draws the
         // stock flat face underneath.
         SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         FlatStyle = FlatStyle.Flat; FlatAppearance.BorderSize = 0; Radius = 10;
         BackColor = VellezaDesktopTheme.Surface; ForeColor = VellezaDesktopTheme.Text;
-        Font = VellezaDesktopTheme.Font(10f, FontStyle.Bold);
+        Font = font = VellezaDesktopTheme.Font(10f, FontStyle.Bold);
         Cursor = Cursors.Hand; UseVisualStyleBackColor = false;
     }
     protected override void OnMouseEnter(EventArgs args) { hovering = true; Invalidate(); base.OnMouseEnter(args); }
@@ -57,4 +59,5 @@ internal class VellezaButton : Button {
             ControlPaint.DrawFocusRectangle(args.Graphics, focus, color, fill);
         }
     }
+    protected override void Dispose(bool disposing) { base.Dispose(disposing); if (disposing) font.Dispose(); }
 }

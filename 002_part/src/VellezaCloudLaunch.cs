@@ -96,17 +96,21 @@ internal static class VellezaCloudLaunch
             string installationIdFile = Path.Combine(archiveRoot, "installation-id.txt");
             if (!File.Exists(installationIdFile))
             {
+                string candidate = installationIdFile + "." + Guid.NewGuid().ToString("N") + ".tmp";
                 try
                 {
-                    // CreateNew means two launches racing here cannot both write an id; the loser
-                    // falls through and reads the winner's file.
-                    WriteNewFile(installationIdFile, Encoding.UTF8.GetBytes(Guid.NewGuid().ToString("D")));
+                    // Written under a temp name and moved into place, so the id file only ever
+                    // appears whole; the move fails when another launch placed its id first, and
+                    // this one falls through and reads the winner's file.
+                    WriteNewFile(candidate, Encoding.UTF8.GetBytes(Guid.NewGuid().ToString("D")));
+                    File.Move(candidate, installationIdFile);
                 }
                 catch (IOException)
                 {
                     // The IOException is ignored only when another writer created the file first.
                     if (!File.Exists(installationIdFile)) throw;
                 }
+                finally { if (File.Exists(candidate)) File.Delete(candidate); }
             }
             string installationId = File.ReadAllText(installationIdFile).Trim();
             Guid parsedInstallation;
@@ -124,8 +128,10 @@ internal static class VellezaCloudLaunch
                     enabled = archive.Enabled && archive.PolicyEnabled,
                     revision = archive.Revision
                 })));
+                // A launch racing this one may place the file between the check and the move; this
+                // one's copy then replaces it, as it would had the file been there already.
                 if (File.Exists(consentFile)) File.Replace(replacement, consentFile, null);
-                else File.Move(replacement, consentFile);
+                else try { File.Move(replacement, consentFile); } catch (IOException) when (File.Exists(consentFile)) { File.Replace(replacement, consentFile, null); }
             }
             finally { if (File.Exists(replacement)) File.Delete(replacement); }
             patches.Add(new Dictionary<string, object> { { "modules", new object[] {
