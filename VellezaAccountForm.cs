@@ -33,7 +33,7 @@ internal sealed class VellezaAccountForm : VellezaWindow
     private readonly LinkLabel recover = new() { Text = "忘记密码？", AutoSize = true };
     private readonly VellezaButton signInTab = new() { Name = "signInTab", Text = "登录", TabIndex = 0 };
     private readonly VellezaButton registerTab = new() { Name = "registerTab", Text = "注册账号", TabIndex = 1 };
-    private readonly VellezaButton login = new() { Name = "accountSubmit", Primary = true, TabIndex = 5 };
+    private readonly VellezaButton submit = new() { Name = "accountSubmit", Primary = true, TabIndex = 5 };
     private readonly VellezaButton retry = new() { Name = "accountRetry", Text = "重新连接", Primary = true, Visible = false, TabIndex = 6 };
     private readonly VellezaButton other = new() { Name = "accountOther", Text = "使用其他账号", Visible = false, TabIndex = 7 };
     private readonly VellezaSurface confirmSurface;
@@ -86,17 +86,17 @@ internal sealed class VellezaAccountForm : VellezaWindow
             try { Process.Start(new ProcessStartInfo(client.Server + "/auth/recover") { UseShellExecute = true }); }
             catch (Win32Exception) { ShowStatus("无法打开浏览器，请访问官网的密码找回页面。", true); }
         };
-        Add(login, 404, 510, 448, 46);
+        Add(submit, 404, 510, 448, 46);
         Add(retry, 404, 510, 216, 46);
         Add(other, 636, 510, 216, 46);
         status.Font = VellezaDesktopTheme.Font(9, FontStyle.Regular);
         status.ForeColor = VellezaDesktopTheme.Muted;
         Add(status, 404, 568, 448, 44);
         AddWindowControls();
-        AcceptButton = login;
+        AcceptButton = submit;
         signInTab.Click += delegate { SetMode(false); };
         registerTab.Click += delegate { SetMode(true); };
-        login.Click += async delegate { await Run(registering, false); };
+        submit.Click += async delegate { await Run(registering, false); };
         retry.Click += async delegate { await Run(false, true); };
         other.Click += delegate
         {
@@ -203,11 +203,11 @@ internal sealed class VellezaAccountForm : VellezaWindow
         // session, not on what is typed.
         bool editable = !value && !loggingOut && pending is null;
         email.Enabled = password.Enabled = confirmation.Enabled = signInTab.Enabled = registerTab.Enabled = editable;
-        login.Enabled = editable;
+        submit.Enabled = editable;
         // While busy the submit button stays visible even during resume, because it is the one
         // that shows the progress text.
-        login.Visible = busy || pending is null;
-        login.Text = busy ? loggingOut ? "正在退出账户…" : pending is not null ? "正在验证登录…" : registering ? "正在创建账户…" : "正在登录…"
+        submit.Visible = busy || pending is null;
+        submit.Text = busy ? loggingOut ? "正在退出账户…" : pending is not null ? "正在验证登录…" : registering ? "正在创建账户…" : "正在登录…"
             : registering ? "创建账户并进入" : "登录并进入";
         retry.Enabled = other.Enabled = !value;
         // Retry appears only after a pending session failed to finish; the alternate-account
@@ -217,7 +217,7 @@ internal sealed class VellezaAccountForm : VellezaWindow
         retry.Width = loggingOut ? 448 : 216;
         retry.Text = loggingOut ? "重试退出账户" : "重新连接";
         // Enter triggers whichever action button is visible.
-        AcceptButton = retry.Visible ? retry : login;
+        AcceptButton = retry.Visible ? retry : submit;
     }
 
     private async Task Run(bool createAccount, bool resume)

@@ -43,16 +43,16 @@ internal static class VellezaCloudLaunch
         root.Remove("llm-deepseek");
         root.Remove("agent-default-model");
 
-        string id = settings + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        string temporary = settings + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            WriteNewFile(id, Encoding.UTF8.GetBytes(VellezaAccountClient.Json().Serialize(root)));
+            WriteNewFile(temporary, Encoding.UTF8.GetBytes(VellezaAccountClient.Json().Serialize(root)));
             // Written to a temp file and swapped in, so the settings file is never left half
             // written.
-            if (File.Exists(settings)) File.Replace(id, settings, null);
-            else File.Move(id, settings);
+            if (File.Exists(settings)) File.Replace(temporary, settings, null);
+            else File.Move(temporary, settings);
         }
-        finally { if (File.Exists(id)) File.Delete(id); }
+        finally { if (File.Exists(temporary)) File.Delete(temporary); }
 
         // The entries are applied in the order given here.
         object[] values = {
