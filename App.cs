@@ -2,10 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Configuration;
 using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -156,7 +153,7 @@ internal sealed class VellezaUpdateController : IDisposable
             if (stopped) return Complete;
             // At most one Run at a time; callers share the operation already in flight.
             if (operation != null && !operation.IsCompleted) return operation;
-            operation = Task.Run(new Action(Run));
+            operation = Task.Run(Run);
             return operation;
         }
     }
@@ -220,7 +217,6 @@ internal sealed class VellezaUpdateController : IDisposable
                     sha256 = release.Sha256,
                     isUpdate = true
                 });
-                Action<int> progress = null;
                 using (var deadline = CancellationTokenSource.CreateLinkedTokenSource(token))
                 {
                     // Bound a single download to fifteen minutes while still honouring the
@@ -232,7 +228,7 @@ internal sealed class VellezaUpdateController : IDisposable
                         version = release.Version,
                         isUpdate = true
                     });
-                    progress = delegate(int percent)
+                    Action<int> progress = delegate(int percent)
                     {
                         // Progress callbacks arriving after the deadline fires are ignored so no
                         // progress is shown for an abandoned download.

@@ -248,8 +248,7 @@ internal sealed class VellezaAccountForm : VellezaWindow
                 // The local record is cleared before the server logout, so a logout call that
                 // fails or is cancelled still leaves no saved login on this machine.
                 store.Clear(pending!.Token);
-                Action logout = () => client.Logout(pending!, lifetime.Token);
-                await Task.Run(logout);
+                await Task.Run(() => client.Logout(pending!, lifetime.Token));
                 if (lifetime.IsCancellationRequested) return;
                 pending = null;
                 loggingOut = false;
@@ -263,9 +262,7 @@ internal sealed class VellezaAccountForm : VellezaWindow
                 pending = await Task.Run(() => client.Authenticate(enteredEmail, enteredPassword, createAccount, lifetime.Token));
             if (lifetime.IsCancellationRequested) return;
             password.Clear(); confirmation.Clear();
-            var signedIn = pending;
-            Func<VellezaCloudConnection> connectAccount = () => client.Connect(pending!, lifetime.Token);
-            signedIn.Connection = await Task.Run(connectAccount);
+            pending.Connection = await Task.Run(() => client.Connect(pending!, lifetime.Token));
             if (lifetime.IsCancellationRequested) return;
             var archive = pending.Connection.Archive;
             // The consent question is asked only when the policy is enabled and Revision is 0, so
@@ -280,10 +277,9 @@ internal sealed class VellezaAccountForm : VellezaWindow
                     $"是否同意将此账户在本机已有及今后的完整 AI 会话上下文上传到灵壳云端？\n\n内容包括消息、系统与项目指令、模型已读取的源码、工具输入和输出、会话引用的附件，以及中断记录。运营管理员可查看和导出，用于服务排查与改进提示词。\n\n资料将{retention}。系统会对常见密码和密钥进行脱敏，但不能保证识别所有敏感内容。\n\n拒绝不会影响 IDE 使用。你可随时在账户中心的云端留档页面撤销或删除记录。",
                     "云端上下文留档", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button2);
                 if (lifetime.IsCancellationRequested) return;
-                var accepted = archive;
                 // The server's reply replaces the archive state, so the saved session carries the
                 // recorded answer.
-                pending.Connection.Archive = await Task.Run(() => client.SetArchivePermission(pending!, choice == DialogResult.Yes, accepted, lifetime.Token));
+                pending.Connection.Archive = await Task.Run(() => client.SetArchivePermission(pending!, choice == DialogResult.Yes, archive, lifetime.Token));
                 if (lifetime.IsCancellationRequested) return;
             }
             // The login is saved only after connecting and the consent step have succeeded, so a

@@ -86,7 +86,7 @@ internal sealed class VellezaAccountPanelController : IDisposable
         string requestId = fields.TryGetValue("requestId", out requestValue) ? requestValue as string : null;
         // Only the two known types with a 36-character hyphenated GUID request id pass; anything
         // else is dropped silently.
-        if ((type != "account:status" && type != "account:redeem") || requestId == null || requestId.Length != 36 || !Guid.TryParseExact(requestId, "D", out var parsed)) return true;
+        if ((type != "account:status" && type != "account:redeem") || requestId == null || requestId.Length != 36 || !Guid.TryParseExact(requestId, "D", out _)) return true;
         string action = type == "account:status" ? "status" : "redeem";
         foreach (string key in fields.Keys)
         {

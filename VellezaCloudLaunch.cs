@@ -113,10 +113,9 @@ internal static class VellezaCloudLaunch
                 finally { if (File.Exists(candidate)) File.Delete(candidate); }
             }
             string installationId = File.ReadAllText(installationIdFile).Trim();
-            Guid parsedInstallation;
             // A corrupt id file stops the launch instead of being replaced, so the installation
             // keeps the same id.
-            if (!Guid.TryParseExact(installationId, "D", out parsedInstallation)) throw new VellezaAccountException("本机留档标识损坏，请联系管理员。", false);
+            if (!Guid.TryParseExact(installationId, "D", out _)) throw new VellezaAccountException("本机留档标识损坏，请联系管理员。", false);
             string consentFile = Path.Combine(archiveRoot, "consent.json");
             string replacement = consentFile + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
