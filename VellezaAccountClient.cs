@@ -83,7 +83,7 @@ internal sealed class VellezaAccountClient
                     long value = Number(model, key);
                     // The token limits must fit in an int for later consumers. When absent they
                     // are simply omitted, not defaulted.
-                    if (value < 1 || value > 2147483647) { throw InvalidResponse(); }
+                    if (value < 1 || value > int.MaxValue) { throw InvalidResponse(); }
                     normalized.Add(key, value);
                 }
             }
