@@ -308,7 +308,7 @@ internal sealed class VellezaAccountClient
                 byte[] bytes = System.Text.Encoding.UTF8.GetBytes(Json().Serialize(body));
                 request.ContentType = "application/json";
                 request.ContentLength = bytes.Length;
-                using (System.IO.Stream stream = request.GetRequestStream()) { stream.Write(bytes, 0, bytes.Length); }
+                using (Stream stream = request.GetRequestStream()) { stream.Write(bytes, 0, bytes.Length); }
                 // The serialized body may hold the password, so the byte copy is wiped after
                 // sending. The serialized string itself is not wiped.
                 Array.Clear(bytes, 0, bytes.Length);
@@ -358,8 +358,8 @@ internal sealed class VellezaAccountClient
     private static string ResponseText(System.Net.HttpWebResponse response)
     {
         if (response.ContentLength > MaximumResponseBytes) { throw InvalidResponse(); }
-        using (System.IO.Stream stream = response.GetResponseStream())
-        using (var output = new System.IO.MemoryStream())
+        using (Stream stream = response.GetResponseStream())
+        using (var output = new MemoryStream())
         {
             var buffer = new byte[8192];
             int count;

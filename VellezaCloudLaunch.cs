@@ -60,9 +60,9 @@ internal static class VellezaCloudLaunch
                 { "type", "workspace-controller" },
                 { "config", new Dictionary<string, object> {
                     { "directory", Path.Combine(home, "ide") },
-                    { "javascriptDebugServer", new Dictionary<string, object> { { "node", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "node.exe") } } },
-                    { "pythonLanguageServer", new Dictionary<string, object> { { "command", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "node.exe") }, { "args", new string[] { System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "language", "pyright", "langserver.index.js"), "--stdio" } } } },
-                    { "pythonDebug", new Dictionary<string, object> { { "server", new Dictionary<string, object> { { "node", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "node.exe") }, { "script", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "debug", "js-debug", "src", "dapDebugServer.js") }, { "runtime", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "debug", "python", "python.exe") }, { "adapter", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "debug", "python", "debugpy", "adapter") } } } } }
+                    { "javascriptDebugServer", new Dictionary<string, object> { { "node", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "node.exe") } } },
+                    { "pythonLanguageServer", new Dictionary<string, object> { { "command", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "node.exe") }, { "args", new string[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "language", "pyright", "langserver.index.js"), "--stdio" } } } },
+                    { "pythonDebug", new Dictionary<string, object> { { "server", new Dictionary<string, object> { { "node", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "node.exe") }, { "script", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "debug", "js-debug", "src", "dapDebugServer.js") }, { "runtime", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "debug", "python", "python.exe") }, { "adapter", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "debug", "python", "debugpy", "adapter") } } } } }
                 } }
             },
             new Dictionary<string, object> { { "type", "llm-deepseek" }, { "enabled", true } },

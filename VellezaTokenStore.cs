@@ -44,7 +44,7 @@ internal sealed class VellezaTokenStore
             VellezaAccountClient.ValidateSession(result);
             return result;
         }
-        catch (System.Security.Cryptography.CryptographicException)
+        catch (CryptographicException)
         {
             // An unreadable or invalid session is deleted, so the user simply has to sign in
             // again.
